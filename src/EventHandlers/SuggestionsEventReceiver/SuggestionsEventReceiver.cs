@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
-using Microsoft.SharePoint.Workflow;
 
 using OBBEZA.Suggestions.TimerJobs;
 using System.Collections.Generic;
