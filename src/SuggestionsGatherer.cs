@@ -464,16 +464,11 @@ namespace OBBEZA.Suggestions {
                 {
                     MatchCollection allMatches = r.Matches(htmlBodyPhrase);
                     // The link is found again in the full text, because in the 150-character cut
-                    // it may be only partly matched. IndexOf returns the first occurrence, so an
-                    // earlier copy of the same address gives a smaller end.
-                    int foundIndex = htmlBodyPhrase.IndexOf(allMatches[matches.Count - 1].Value);
+                    // it may be only partly matched.
+                    int foundIndex = allMatches[matches.Count - 1].Index;
                     int endHyperLink = foundIndex + allMatches[matches.Count - 1].Value.Length;
-                    // If the last link ends at or before 150, the full body is kept without "...".
-                    // So a body with an early link can stay longer than 150 characters.
-                    if (endHyperLink > 150)
-                    {
-                        htmlBodyPhrase = htmlBodyPhrase.Substring(0, endHyperLink) + "...";
-                    }
+                    // If the last link ends at or before 150, the body is cut at 150.
+                    htmlBodyPhrase = htmlBodyPhrase.Substring(0, Math.Max(endHyperLink, 150)) + "...";
                 }
                 else
                 {

@@ -75,6 +75,19 @@ namespace OBBEZA.Suggestions.Tests
         }
 
         [Fact]
+        public void PreviewCutsLongBodiesWithEarlyOrRepeatedAddressesAt150()
+        {
+            string early = "See www.example.com " + Filler;
+            Assert.Equal("See <a href='www.example.com'>www.example.com</a> " + early.Substring(20, 130) + "...",
+                new TestFarm().Preview(early));
+
+            string repeated = "www.example.com/suggest " + Filler.Substring(0, 115) + " www.example.com/suggest";
+            Assert.Equal("<a href='www.example.com/suggest'>www.example.com/suggest</a> " + Filler.Substring(0, 115)
+                + " <a href='www.example.com/suggest'>www.example.com/suggest</a>...",
+                new TestFarm().Preview(repeated + " and more text after it"));
+        }
+
+        [Fact]
         public void MoreEventsThanOneBatchAreAllWritten()
         {
             TestFarm farm = new TestFarm();
