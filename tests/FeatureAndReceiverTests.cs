@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Resources;
 using Microsoft.Office.Server.ActivityFeed;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -30,6 +31,8 @@ namespace OBBEZA.Suggestions.Tests
         public void FarmActivationRegistersTheActivityTypeOnce()
         {
             new TestFarm();
+            ResourceManager resources = new ResourceManager("OBBEZA.Suggestions.Resources." + SuggestionsActivityFeedConstants.ResourceFile,
+                typeof(Farm_SuggestionsEventReceiver).Assembly);
             for (int activation = 0; activation < 2; activation++)
             {
                 new Farm_SuggestionsEventReceiver().FeatureActivated(TestFarm.On(SPFarm.Local));
@@ -44,6 +47,8 @@ namespace OBBEZA.Suggestions.Tests
                 Assert.False(template.IsMultivalued);
                 Assert.Equal(SuggestionsActivityFeedConstants.ResourceFile, template.TitleFormatLocStringResourceFile);
                 Assert.Equal(Suggestion.ItemAddedSVTemplate, template.TitleFormatLocStringName);
+                Assert.NotNull(resources.GetString(type.ActivityTypeNameLocStringName));
+                Assert.Contains("{Publisher}", resources.GetString(template.TitleFormatLocStringName));
             }
         }
 
