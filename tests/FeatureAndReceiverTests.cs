@@ -69,19 +69,26 @@ namespace OBBEZA.Suggestions.Tests
         }
 
         [Fact]
-        public void WebAppActivationLeavesOneFifteenMinuteJobAndDeactivationDeletesIt()
+        public void WebAppActivationLeavesOneFifteenMinuteJob()
         {
             TestFarm farm = new TestFarm(SPServerRole.Application, SPServerRole.Application, SPServerRole.WebFrontEnd);
-            WebApp_SuggestionsEventReceiver receiver = new WebApp_SuggestionsEventReceiver();
             for (int activation = 0; activation < 2; activation++)
             {
-                receiver.FeatureActivated(TestFarm.On(farm.WebApp));
+                new WebApp_SuggestionsEventReceiver().FeatureActivated(TestFarm.On(farm.WebApp));
 
                 SPJobDefinition job = farm.WebApp.JobDefinitions.Single();
                 Assert.IsType<SuggestionsActivityJobDefinition>(job);
                 Assert.Equal(SuggestionsActivityFeedConstants.SuggestionsActivityFeedTimerJob, job.Name);
                 Assert.Equal(15, Assert.IsType<SPMinuteSchedule>(job.Schedule).Interval);
             }
+        }
+
+        [Fact]
+        public void WebAppDeactivationDeletesTheJob()
+        {
+            TestFarm farm = new TestFarm();
+            WebApp_SuggestionsEventReceiver receiver = new WebApp_SuggestionsEventReceiver();
+            receiver.FeatureActivated(TestFarm.On(farm.WebApp));
 
             receiver.FeatureDeactivating(TestFarm.On(farm.WebApp));
 

@@ -321,7 +321,7 @@ namespace Microsoft.SharePoint
             int separator = fieldValue.IndexOf(";#", StringComparison.Ordinal);
             if (separator < 0)
                 throw new FormatException("A user value reads id;#login: " + fieldValue);
-            int.Parse(fieldValue.Substring(0, separator));
+            int.Parse(fieldValue.Substring(0, separator)); // the id must be a number
             User = new SPUser(fieldValue.Substring(separator + 2));
         }
 
