@@ -99,12 +99,15 @@ namespace Microsoft.SharePoint.Administration
         public SPSchedule Schedule { get; set; }
 
         /// <summary>
-        /// Stores the definition in its web application, in place of one of the same name.
+        /// Stores the definition in its web application; another definition of the same name
+        /// there can't be saved over.
         /// </summary>
         public void Update()
         {
-            WebApplication.JobDefinitions.RemoveAll(j => j.Name == Name);
-            WebApplication.JobDefinitions.Add(this);
+            if (WebApplication.JobDefinitions.Any(j => j.Name == Name && j != this))
+                throw new SPException("A job definition named " + Name + " already exists in the web application.");
+            if (!WebApplication.JobDefinitions.Contains(this))
+                WebApplication.JobDefinitions.Add(this);
         }
 
         public void Delete()

@@ -28,9 +28,8 @@ namespace OBBEZA.Suggestions.Features.WebApp_Suggestions
             // definition.
             DeleteJobIfExists(webApp);
 
-            // Every application or single-server machine creates a job under the same name and web
-            // application, so each Update writes the same definition rather than adding one per
-            // server.
+            // One job is created under this name and web application, on the first application or
+            // single-server machine; a second definition of the same name could not be saved.
             foreach(SPServer server in SPFarm.Local.Servers)
             {
                 if(server.Role == SPServerRole.Application || server.Role == SPServerRole.SingleServer)
@@ -38,6 +37,7 @@ namespace OBBEZA.Suggestions.Features.WebApp_Suggestions
                     SuggestionsActivityJobDefinition suggestionsJob = new SuggestionsActivityJobDefinition("SuggestionsActivityFeedTimerJob", webApp);
                     suggestionsJob.Schedule = GetSchedule();
                     suggestionsJob.Update();
+                    break;
                 }
             }
         }
