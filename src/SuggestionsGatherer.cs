@@ -168,9 +168,12 @@ namespace OBBEZA.Suggestions {
                 if (app != null)
                 {
                     ActivityType activityType = app.ActivityTypes[SuggestionsActivityFeedConstants.ActivityType.Suggestion.ItemAdded];
+                    if (activityType == null)
+                    {
+                        return;
+                    }
 
-                    // This throws if the activity type is not there. Templates are removed before
-                    // the type that owns them.
+                    // Templates are removed before the type that owns them.
                     foreach (ActivityTemplate template in activityType.ActivityTemplates)
                     {
                         try
