@@ -107,9 +107,11 @@ namespace OBBEZA.Suggestions.TimerJobs
             }
             catch (Exception ex)
             {
+                // Opening the site or web, or deleting the work item, failed.
+                return false;
             }
 
-            // Returning true reports the item handled even when loading failed.
+            // Returning true reports the item handled even when loading it failed.
             return true;
         }
     }
