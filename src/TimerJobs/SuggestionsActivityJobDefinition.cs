@@ -111,7 +111,7 @@ namespace OBBEZA.Suggestions.TimerJobs
                 return false;
             }
 
-            // Returning true reports the item handled even when loading it failed.
+            // Returning true reports the item handled even when loading failed.
             return true;
         }
     }
