@@ -36,7 +36,7 @@ namespace OBBEZA.Suggestions.TimerJobs
         {
             get
             {
-                return "Suggestions Activity Feed Job";
+                return SuggestionsActivityFeedConstants.SuggestionsActivityFeedTimerJobTitle;
             }
         }
 

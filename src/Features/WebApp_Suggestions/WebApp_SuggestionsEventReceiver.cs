@@ -34,7 +34,7 @@ namespace OBBEZA.Suggestions.Features.WebApp_Suggestions
             {
                 if(server.Role == SPServerRole.Application || server.Role == SPServerRole.SingleServer)
                 {
-                    SuggestionsActivityJobDefinition suggestionsJob = new SuggestionsActivityJobDefinition("SuggestionsActivityFeedTimerJob", webApp);
+                    SuggestionsActivityJobDefinition suggestionsJob = new SuggestionsActivityJobDefinition(SuggestionsActivityFeedConstants.SuggestionsActivityFeedTimerJob, webApp);
                     suggestionsJob.Schedule = GetSchedule();
                     suggestionsJob.Update();
                     break;
@@ -74,7 +74,7 @@ namespace OBBEZA.Suggestions.Features.WebApp_Suggestions
         {
             foreach (SPJobDefinition jobDef in webApp.JobDefinitions)
             {
-                if(jobDef.Name == "SuggestionsActivityFeedTimerJob")
+                if(jobDef.Name == SuggestionsActivityFeedConstants.SuggestionsActivityFeedTimerJob)
                 {
                     jobDef.Delete();
                     break;
