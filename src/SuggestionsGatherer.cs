@@ -316,10 +316,10 @@ namespace OBBEZA.Suggestions {
                 {
                     try
                     {
-                        SPFieldMultiLineText announcementBody = currentItem.Fields[BodyFieldID] as SPFieldMultiLineText;
-                        if (announcementBody != null)
+                        SPFieldMultiLineText bodyField = currentItem.Fields[BodyFieldID] as SPFieldMultiLineText;
+                        if (bodyField != null)
                         {
-                            pItem.PlainTextBodyWithHyperlinking = AddHyperlinkingToPlainTextField(announcementBody, currentItem[BodyFieldID]);
+                            pItem.PlainTextBodyWithHyperlinking = AddHyperlinkingToPlainTextField(bodyField, currentItem[BodyFieldID]);
                         }
                         else
                         {
@@ -449,10 +449,10 @@ namespace OBBEZA.Suggestions {
             return pItem;
         }
 
-        protected string AddHyperlinkingToPlainTextField(SPFieldMultiLineText ItemBody, Object currentItem)
+        protected string AddHyperlinkingToPlainTextField(SPFieldMultiLineText ItemBody, Object fieldValue)
         {
             Regex r = new Regex(@"\b(?:(?:https?|ftp|file)://|www\.|ftp\.)[-A-Z0-9+&@#/%=~_|$?!:,.]*[A-Z0-9+&@#/%=~_|$]\b", RegexOptions.IgnoreCase);
-            String htmlBodyPhrase = ItemBody.GetFieldValueAsText(currentItem);
+            String htmlBodyPhrase = ItemBody.GetFieldValueAsText(fieldValue);
             string body = string.Empty;
             MatchCollection matches = null;
 
